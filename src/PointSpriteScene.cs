@@ -108,7 +108,7 @@ namespace GLSharp_template
 				0.0f,
 				0.01f
 			};
-			GL.PointParameter(PointParameterName.DistanceAttenuation, sprite_att);
+			GL.PointParameter(PointParameterName.PointDistanceAttenuation, sprite_att);
 		}
 
 
