@@ -56,8 +56,8 @@ namespace GLSharp_template
 
 			// 32bitARGBに変換
 			Rectangle rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
-			System.Drawing.Imaging.BitmapData bdata = bmp.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, bmp.PixelFormat);
-			bmp2 = new Bitmap(bdata.Width, bdata.Height, bdata.Stride, System.Drawing.Imaging.PixelFormat.Format32bppArgb, bdata.Scan0);
+			System.Drawing.Imaging.BitmapData bdata = bmp.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+			bmp2 = new Bitmap(new Bitmap(bdata.Width, bdata.Height, bdata.Stride, System.Drawing.Imaging.PixelFormat.Format32bppArgb, bdata.Scan0));
 			bmp.UnlockBits(bdata);
 
 			// 背景RGB値を抜いて白色の点像だけのビットマップを再生
@@ -74,11 +74,11 @@ namespace GLSharp_template
 					b = bmp2.GetPixel(i, j).B;
 					if (r <= 10 && g <= 10 && b <= 10)
 					{
-						bmp.SetPixel(i, j, Color.FromArgb(0, r, g, b));
+						bmp2.SetPixel(i, j, Color.FromArgb(0, r, g, b));
 					}
 					else
 					{
-						bmp.SetPixel(i, j, Color.FromArgb(0xFF, r, g, b));
+						bmp2.SetPixel(i, j, Color.FromArgb(0xFF, r, g, b));
 					}
 				}
 			}

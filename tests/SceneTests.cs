@@ -61,6 +61,10 @@ public class SceneTests : IDisposable
 	[Fact]
 	public void DrawsParticlesOnBackGroundColor()
 	{
+		// 黒い隅は透明
+		int[] texels = new int[256];
+		GL.GetTexImage(TextureTarget.Texture2D, 0, PixelFormat.Bgra, PixelType.UnsignedByte, texels);
+		Assert.Equal(0, texels[0]);
 		this.scene.BackGroundColor = Color.Blue;
 		Assert.False(this.Lit().IsEmpty);
 		Assert.Equal(Color.FromArgb(0, Color.Blue), this.scene.CaptureImage().GetPixel(0, 0));
