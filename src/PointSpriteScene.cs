@@ -257,9 +257,7 @@ namespace GLSharp_template
 
 		public Bitmap CaptureImage()
 		{
-			Bitmap bitmap;
-			bitmap = Capture.CaptureBufferAsBitmapRGBA(ReadBufferMode.Front, 0, 0, this.RenderingControl.ClientRectangle.Width, this.RenderingControl.ClientRectangle.Height, true);
-			return bitmap;
+			return Capture.CaptureBufferAsBitmapRGBA(ReadBufferMode.Front, 0, 0, this.RenderingControl.ClientRectangle.Width, this.RenderingControl.ClientRectangle.Height, true);
 		}
 
 
