@@ -15,7 +15,7 @@ using Timer = System.Timers.Timer;
 namespace GLSharp_template
 {
 	/// <summary>
-	/// サンプル プレースプライト用Scene
+	/// サンプル ポイントスプライト用Scene
 	/// </summary>
 	public class PointSpriteScene : GLSharp.Scene
 	{
@@ -83,13 +83,13 @@ namespace GLSharp_template
 				}
 			}
 
-			// テクスンチャを設定
+			// テクスチャを設定
 			setTexture();
 		}
 
 
 		/// <summary>
-		/// テクスンチャを設定
+		/// テクスチャを設定
 		/// </summary>
 		private void setTexture()
 		{
