@@ -46,7 +46,7 @@ namespace GLSharp_template
 		{
 			this.fpsController = new FpsController();
 			this.fpsController.Fps = 60;
-			this.fpsController.Accuracy = FpstAccuracy.Accurate;
+			this.fpsController.Accuracy = FpsAccuracy.Accurate;
 			this.FrameController = this.fpsController;
 
 

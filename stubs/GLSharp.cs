@@ -129,12 +129,12 @@ namespace GLSharp
 	{
 	}
 
-	public enum FpstAccuracy { Accurate }
+	public enum FpsAccuracy { Accurate }
 
 	public class FpsController : FrameController
 	{
 		public int Fps;
-		public FpstAccuracy Accuracy;
+		public FpsAccuracy Accuracy;
 
 		internal override void Start(Control control)
 		{
